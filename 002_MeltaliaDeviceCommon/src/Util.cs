@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Reflection;
+using System.Text.Json;
 
 namespace Meltalia.DeviceCommon
 {
@@ -17,6 +18,18 @@ namespace Meltalia.DeviceCommon
         {
             // Returns null when the value matches no named member.
             return Enum.GetName(typeof(T), enumFieldName);
+        }
+
+        static public T Deserialize<T>(this String json)
+        {
+            // Default System.Text.Json options: names match case-sensitively.
+            return JsonSerializer.Deserialize<T>(json);
+        }
+
+        static public String Serialize(this object value)
+        {
+            // Written as the value's runtime type, with default System.Text.Json options.
+            return JsonSerializer.Serialize(value);
         }
 
         // The base directories for all apps. e.g., in macOS it is /Applications/Meltalia-CountertopMeasure.app/Content

@@ -42,10 +42,10 @@ namespace Meltalia.DeviceAppShared
         //----------------------------Helpers------------------------------------
         public void TryParseCommand(string cmdString, out DeviceAppCommand cmd, out JsonElement? parameters)
         {
-            // These defaults mean a malformed, non-object or command-less message yields NoCommand
-            // with null parameters, which ProcessCommand reports as AppBadCommand. Parse errors
+            // These defaults mean a malformed, non-object or command-less message yields INVALID
+            // with null parameters, which ProcessCommand reports as ERR_NOT_SUPPORTED_FUNCTION. Parse errors
             // are logged, never thrown.
-            cmd = DeviceAppCommand.NoCommand;
+            cmd = DeviceAppCommand.INVALID;
             parameters = null;
 
             try
@@ -56,8 +56,8 @@ namespace Meltalia.DeviceAppShared
                 if (payload.TryGetValue("command", out var cmdVal))
                 {
                     string cmdAsString = cmdVal.GetString();
-                    // An unrecognised command string also falls back to NoCommand.
-                    cmd = Util.ParseEnum(cmdAsString, DeviceAppCommand.NoCommand);
+                    // An unrecognised command string also falls back to INVALID.
+                    cmd = Util.ParseEnum(cmdAsString, DeviceAppCommand.INVALID);
                     logger.LogMessage("Command: " + cmdAsString);
                 }
 
@@ -75,7 +75,7 @@ namespace Meltalia.DeviceAppShared
         public void Run(int port)
         {
             //Run the Apps main loop
-            DeviceAppCommand cmd = DeviceAppCommand.NoCommand;
+            DeviceAppCommand cmd = DeviceAppCommand.INVALID;
             string cmdJSON;
 
             try
@@ -115,9 +115,9 @@ namespace Meltalia.DeviceAppShared
             }
             catch (Exception e)
             {
-                // Any exception escaping the loop ends Run after reporting AppFatalError, tagged
-                // with the last parsed command (NoCommand if none was parsed yet).
-                SendError(cmd, DeviceAppStatus.AppFatalError, e.ToString());
+                // Any exception escaping the loop ends Run after reporting ERR_GENERIC, tagged
+                // with the last parsed command (INVALID if none was parsed yet).
+                SendError(cmd, DeviceAppStatus.ERR_GENERIC, e.ToString());
             }
         }
         //------------------------------Commands-------------------------------------
@@ -155,7 +155,7 @@ namespace Meltalia.DeviceAppShared
             // repeatedly to notice a cancel or exit.
             if (cmdToString.Length > 0)
             {
-                DeviceAppCommand cmd = DeviceAppCommand.NoCommand;
+                DeviceAppCommand cmd = DeviceAppCommand.INVALID;
                 TryParseCommand(cmdToString, out cmd, out var cmdParams);
 
                 //If it's a command we know about process it (Don't imeadiately send errors back for non 'pump' commands though, the main loop will take care of it for us on it's next run/wait for
@@ -175,8 +175,8 @@ namespace Meltalia.DeviceAppShared
         protected virtual bool IsCommandExpected(DeviceAppCommand nextCommand)
         {
             // When idle, every command is accepted, including unknown ones, which ProcessCommand
-            // answers with AppBadCommand.
-            if (m_CurrentCommand == DeviceAppCommand.NoCommand)
+            // answers with ERR_NOT_SUPPORTED_FUNCTION.
+            if (m_CurrentCommand == DeviceAppCommand.INVALID)
             {
                 return true;
             }
@@ -184,14 +184,14 @@ namespace Meltalia.DeviceAppShared
             var result = false;
 
             // While a command runs, only exit is accepted, and cancel only during a capture
-            // (eGetImages). Anything else is not processed by PumpMessages.
+            // (CAPTURE). Anything else is not processed by PumpMessages.
             switch (nextCommand)
             {
-                case DeviceAppCommand.eExit:
+                case DeviceAppCommand.EXIT:
                     result = true;
                     break;
-                case DeviceAppCommand.eCancel:
-                    result = m_CurrentCommand == DeviceAppCommand.eGetImages;
+                case DeviceAppCommand.CANCEL:
+                    result = m_CurrentCommand == DeviceAppCommand.CAPTURE;
                     break;
                 default:
                     result = false;
@@ -209,7 +209,7 @@ namespace Meltalia.DeviceAppShared
         {
             logger.LogMessage("In SendImages");
 
-            GetImagesJsonResponse response = new GetImagesJsonResponse(DeviceAppStatus.AppSuccess, images.ToArray(), GetCaptureConfiguration());
+            GetImagesJsonResponse response = new GetImagesJsonResponse(DeviceAppStatus.SUCCESS, images.ToArray(), GetCaptureConfiguration());
 
             logger.LogMessage("Sending: " + response.Serialize());
 
@@ -219,7 +219,7 @@ namespace Meltalia.DeviceAppShared
         protected void SendDevices(List<DeviceInfo> devices)
         {
             logger.LogMessage("Sending response: ");
-            GetDevicesJsonResponse response = new GetDevicesJsonResponse(DeviceAppStatus.AppSuccess, devices.ToArray());
+            GetDevicesJsonResponse response = new GetDevicesJsonResponse(DeviceAppStatus.SUCCESS, devices.ToArray());
             logger.LogMessage("Sending response: " + response.Serialize());
             SendResponse(response.Serialize());
         }
@@ -293,7 +293,7 @@ namespace Meltalia.DeviceAppShared
         {
             // Saved and restored at the end because a long command such as capture can call
             // PumpMessages, which re-enters this method for a nested cancel or exit. Restoring
-            // keeps the outer command current, and m_CurrentCommand only returns to NoCommand once
+            // keeps the outer command current, and m_CurrentCommand only returns to INVALID once
             // the outermost command finishes.
             DeviceAppCommand prevCommand = m_CurrentCommand;
 
@@ -302,35 +302,35 @@ namespace Meltalia.DeviceAppShared
             //Handle command based on what it was
             switch (cmd)
             {
-                case DeviceAppCommand.eGetDevices: logger.LogMessage("Get Devices " + (GetDevices(args) ? "succeeded" : "failed")); break;
+                case DeviceAppCommand.GET_DEVICES: logger.LogMessage("Get Devices " + (GetDevices(args) ? "succeeded" : "failed")); break;
 
-                case DeviceAppCommand.eGetImages:
+                case DeviceAppCommand.CAPTURE:
                     // Cleared before each capture. Cancel sets ShouldCancel, which is a separate
                     // flag.
                     m_isCancelled = false;
                     logger.LogMessage("Capture " + (Capture(args) ? "succeeded" : "failed"));
                     break;
 
-                case DeviceAppCommand.eCancel:
+                case DeviceAppCommand.CANCEL:
                     logger.LogMessage("Cancelling");
                     Cancel();
                     break;
 
-                case DeviceAppCommand.eExit:
+                case DeviceAppCommand.EXIT:
                     logger.LogMessage("------------------------------ Exiting ------------------------------");
                     Exit();
                     break;
 
-                case DeviceAppCommand.eSetupDevice:
+                case DeviceAppCommand.SETUP:
                     logger.LogMessage("Setup!");
                     // The result of Setup is neither logged nor answered here.
                     Setup(args);
                     break;
 
                 //Unknown:
-                case DeviceAppCommand.NoCommand:
+                case DeviceAppCommand.INVALID:
                 default:
-                    logger.LogMessage("Unknown app command! Bad bad!"); SendError(cmd, DeviceAppStatus.AppBadCommand, "Invalid Device App Command"); break;
+                    logger.LogMessage("Unknown app command! Bad bad!"); SendError(cmd, DeviceAppStatus.ERR_NOT_SUPPORTED_FUNCTION, "Invalid Device App Command"); break;
             }
 
             m_CurrentCommand = prevCommand;
