@@ -40,15 +40,30 @@ namespace Meltalia.Tests
     /// </summary>
     public sealed class StandIn : IDisposable
     {
-        readonly Process process;
+        Process process;
         readonly BlockingCollection<string> lines = new BlockingCollection<string>();
 
         public StandIn()
+        {
+            Start();
+        }
+
+        void Start()
         {
             process = Process.Start(Programs.Start(Path.Combine("stubs", "MelretraIOSS"), "MelretraIOSS.dll"));
             process.OutputDataReceived += (sender, e) => { if (e.Data != null) lines.Add(e.Data); };
             process.BeginOutputReadLine();
             WaitFor("Now listening on");
+        }
+
+        /// <summary>
+        /// Kills the service, so that its open streams drop mid-way, and starts it again.
+        /// </summary>
+        public void Restart()
+        {
+            process.Kill();
+            process.WaitForExit();
+            Start();
         }
 
         public void Type(string line)
@@ -243,11 +258,15 @@ namespace Meltalia.Tests
         {
             using App app = new App();
             app.Ask("SETUP", "{\"id\":" + app.DeviceIds()[0] + "}");
-            standIn.Forget();
-            app.Send("CAPTURE");
-            standIn.WaitFor("/status");
-            AssertAnswer(app.Ask("CANCEL"), "CAPTURE", DeviceAppStatus.ERR_CAPTURE_CANCELLED);
-            standIn.WaitFor("DELETE /api/dsio/modality/v1/acquisition/");
+            // With parameters or without them.
+            foreach (string parameters in new[] { "{}", null })
+            {
+                standIn.Forget();
+                app.Send("CAPTURE");
+                standIn.WaitFor("/status");
+                AssertAnswer(app.Ask("CANCEL", parameters), "CAPTURE", DeviceAppStatus.ERR_CAPTURE_CANCELLED);
+                standIn.WaitFor("DELETE /api/dsio/modality/v1/acquisition/");
+            }
         }
 
         [Fact]
@@ -286,6 +305,10 @@ namespace Meltalia.Tests
                 standIn.Type("plug " + SecondDevice);
                 standIn.WaitFor("plug " + SecondDevice + ": done");
             }
+
+            // The service's event stream drops: the app goes on serving commands.
+            standIn.Restart();
+            AssertAnswer(app.Ask("GET_DEVICES"), "GET_DEVICES", DeviceAppStatus.SUCCESS);
         }
     }
 }

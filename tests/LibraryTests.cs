@@ -39,6 +39,11 @@ namespace Meltalia.Tests
             Assert.Equal("{\"command\":\"CANCEL\"}\n", NextMessage(queue));
             Assert.Equal("", queue.GetMessage());
 
+            // A two-byte character split by the 1024-byte read.
+            string accented = "{\"command\":\"" + new string('x', 1011) + "\u00e9\"}\n";
+            stream.Write(Encoding.UTF8.GetBytes(accented));
+            Assert.Equal(accented, NextMessage(queue));
+
             // Outgoing messages end with exactly one newline, whatever they carried.
             queue.PushMessage("{\"result\":0}\n\n");
             queue.PushMessage("{\"result\":1}");

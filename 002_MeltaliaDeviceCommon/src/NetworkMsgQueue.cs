@@ -41,7 +41,9 @@ namespace Meltalia.DeviceCommon
                 int remainingCount = inputStream.Read(tmpBuffer, 0, tmpBuffer.Length);
                 if (remainingCount > 0)
                 {
-                    remainingBuffer.Append(System.Text.Encoding.UTF8.GetString(tmpBuffer, 0, remainingCount));
+                    // The decoder keeps the first bytes of a character that the read split.
+                    char[] chars = new char[decoder.GetCharCount(tmpBuffer, 0, remainingCount)];
+                    remainingBuffer.Append(chars, 0, decoder.GetChars(tmpBuffer, 0, remainingCount, chars, 0));
                 }
             }
 
@@ -64,5 +66,6 @@ namespace Meltalia.DeviceCommon
         }
 
         private StringBuilder remainingBuffer = new StringBuilder();
+        private Decoder decoder = Encoding.UTF8.GetDecoder();
     }
 }

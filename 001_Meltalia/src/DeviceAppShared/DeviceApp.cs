@@ -160,10 +160,8 @@ namespace Meltalia.DeviceAppShared
 
                 //If it's a command we know about process it (Don't imeadiately send errors back for non 'pump' commands though, the main loop will take care of it for us on it's next run/wait for
                 //new commands)
-                if (IsCommandExpected(cmd) && cmdParams != null)
+                if (IsCommandExpected(cmd))
                 {
-                    // Only messages that carry a "parameters" element reach here, so a message
-                    // without one is read from the queue and not processed.
                     ProcessCommand(cmd, cmdParams);
                 }
             } else {

@@ -99,6 +99,9 @@ namespace Meltalia.GalmeRia {
                 logger.LogMessage("Failed to connect to driver to monitor for events!", LogEventLevel.Information);
                 logger.LogMessage("Error is " + _e.ToString(), LogEventLevel.Information);
             }
+            catch (Exception _e) when (_e is IOException || _e is OperationCanceledException) {
+                logger.LogMessage("Lost the driver's event stream: " + _e.ToString(), LogEventLevel.Information);
+            }
         }
     }
 }

@@ -113,7 +113,7 @@ namespace Meltalia.GalmeRia {
                     new { deviceId = selectedDevice.DeviceId, clientName = "GalmeRia" })).GetProperty("sessionId").ToString();
                 sessionUrl = connectionData.serverUrl + "acquisition/" + sessionId;
                 acquisitionInfo.Enable = true;
-                Send(httpManager.PutAsync(sessionUrl + "/info", acquisitionInfo));
+                Send(httpManager.PutAsync(sessionUrl + "/info", acquisitionInfo)).Dispose();
 
                 // The image comes when the sensor is exposed; CANCEL or EXIT may come first.
                 JsonElement status = Read<JsonElement>(new Get(httpManager, sessionUrl + "/status").ExecuteAsync());
@@ -142,7 +142,7 @@ namespace Meltalia.GalmeRia {
             } finally {
                 if (sessionUrl != null) {
                     // WaitAny waits without throwing: a failed DELETE must not replace the answer.
-                    Task.WaitAny(httpManager.DeleteAsync(sessionUrl));
+                    Task.WaitAny(httpManager.DeleteAsync(sessionUrl).ContinueWith(delete => delete.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion));
                 }
             }
         }
@@ -161,12 +161,17 @@ namespace Meltalia.GalmeRia {
 
         static HttpResponseMessage Send(Task<HttpResponseMessage> request) {
             HttpResponseMessage response = request.GetAwaiter().GetResult();
+            if (!response.IsSuccessStatusCode) {
+                response.Dispose();
+            }
             response.EnsureSuccessStatusCode();
             return response;
         }
 
         static T Read<T>(Task<HttpResponseMessage> request) {
-            return Send(request).Content.ReadAsStringAsync().GetAwaiter().GetResult().Deserialize<T>();
+            using (HttpResponseMessage response = Send(request)) {
+                return response.Content.ReadAsStringAsync().GetAwaiter().GetResult().Deserialize<T>();
+            }
         }
 
         protected override CaptureConfigurationInfo GetCaptureConfiguration() {

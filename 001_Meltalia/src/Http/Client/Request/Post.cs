@@ -23,7 +23,7 @@ namespace Meltalia.Http.Client.Request
 
         public async Task ExecuteAsync(T content, CancellationToken cancellationToken = default)
         {
-            var response = await _manager.PostAsync(_endpoint, content, cancellationToken);
+            using var response = await _manager.PostAsync(_endpoint, content, cancellationToken);
             // Throws HttpRequestException on any non-2xx reply, so callers only ever see success
             // or an exception.
             response.EnsureSuccessStatusCode();
