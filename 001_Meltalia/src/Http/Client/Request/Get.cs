@@ -23,7 +23,7 @@ namespace Meltalia.Http.Client.Request
         public async Task<HttpResponseMessage> ExecuteAsync(CancellationToken cancellationToken = default)
         {
             var response = await _manager.GetAsync(_endpoint, cancellationToken);
-            // A non-2xx status is disposed and throws here, so a returned response is always
+            // A non-2xx response is disposed and throws here, so a returned response is always
             // successful; the caller owns and must dispose it.
             if (!response.IsSuccessStatusCode)
             {
