@@ -112,7 +112,7 @@ namespace Meltalia.Tests
         public App(bool trustService = true)
         {
             listener.Start();
-            ProcessStartInfo start = Programs.Start("003_GalmeRia", "GalmeRia.dll", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
+            ProcessStartInfo start = Programs.Start("GalmeRia", "GalmeRia.dll", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
             if (trustService)
             {
                 start.Environment["SSL_CERT_FILE"] = Programs.Certificate;
