@@ -107,9 +107,7 @@ namespace Meltalia.DeviceAppShared
 
                         logger.LogMessage("Command is: " + cmd.ToString() + " for " + cmdJSON); //Better be valid!
 
-                        var nextCommand = cmd;
-
-                        ProcessCommand(nextCommand, cmdParams);
+                        ProcessCommand(cmd, cmdParams);
                     }
                 }
             }
@@ -149,14 +147,13 @@ namespace Meltalia.DeviceAppShared
         protected void PumpMessages()
         {
             //Keep polling for commands and keep processing them untl buffer is empty...
-            var cmdToString = GetCommand();
+            var cmdJSON = GetCommand();
 
             // Handles at most one message per call, so code inside a long command must call this
             // repeatedly to notice a cancel or exit.
-            if (cmdToString.Length > 0)
+            if (cmdJSON.Length > 0)
             {
-                DeviceAppCommand cmd = DeviceAppCommand.INVALID;
-                TryParseCommand(cmdToString, out cmd, out var cmdParams);
+                TryParseCommand(cmdJSON, out var cmd, out var cmdParams);
 
                 //If it's a command we know about process it (Don't imeadiately send errors back for non 'pump' commands though, the main loop will take care of it for us on it's next run/wait for
                 //new commands)
