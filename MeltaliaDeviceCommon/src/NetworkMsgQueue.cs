@@ -25,8 +25,7 @@ namespace Meltalia.DeviceCommon
         public virtual string GetMessage()
         {
             // A complete message already buffered is returned without touching the socket.
-            int idx = remainingBuffer.ToString().IndexOf('\n');
-            if (idx >= 0)
+            if (remainingBuffer.ToString().IndexOf('\n') >= 0)
             {
                 return ExtractMessageFromBuffer();
             }
@@ -38,12 +37,12 @@ namespace Meltalia.DeviceCommon
                 NetworkStream inputStream = socket.GetStream();
                 inputStream.ReadTimeout = 10000;
                 byte[] tmpBuffer = new byte[1024];
-                int remainingCount = inputStream.Read(tmpBuffer, 0, tmpBuffer.Length);
-                if (remainingCount > 0)
+                int bytesRead = inputStream.Read(tmpBuffer, 0, tmpBuffer.Length);
+                if (bytesRead > 0)
                 {
                     // The decoder keeps the first bytes of a character that the read split.
-                    char[] chars = new char[decoder.GetCharCount(tmpBuffer, 0, remainingCount)];
-                    remainingBuffer.Append(chars, 0, decoder.GetChars(tmpBuffer, 0, remainingCount, chars, 0));
+                    char[] chars = new char[decoder.GetCharCount(tmpBuffer, 0, bytesRead)];
+                    remainingBuffer.Append(chars, 0, decoder.GetChars(tmpBuffer, 0, bytesRead, chars, 0));
                 }
             }
 
