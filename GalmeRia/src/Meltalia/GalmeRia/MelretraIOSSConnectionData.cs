@@ -15,8 +15,7 @@ namespace Meltalia.GalmeRia
             {
                 // Basic-auth token: ASCII "user:password" in Base64, rebuilt on each read; "a:b"
                 // gives "YTpi". Non-ASCII characters become '?'.
-                byte[] byteArray =  Encoding.ASCII.GetBytes(apiUserName + ":" + apiPassword);
-                return Convert.ToBase64String(byteArray);
+                return Convert.ToBase64String(Encoding.ASCII.GetBytes(apiUserName + ":" + apiPassword));
               
             }
         }
