@@ -42,8 +42,8 @@ namespace Meltalia.GalmeRia {
             CancellationToken cancellationToken;
 
             Dictionary<string, object> parameters = parametersWrapper as Dictionary<string, object>;
-            if (parameters.ContainsKey(CancellationTokenParameter) && parameters[CancellationTokenParameter] is CancellationToken temp) {
-                cancellationToken = temp;
+            if (parameters.ContainsKey(CancellationTokenParameter) && parameters[CancellationTokenParameter] is CancellationToken token) {
+                cancellationToken = token;
             } else {
                 throw new ArgumentNullException(CancellationTokenParameter);
             }
@@ -95,12 +95,12 @@ namespace Meltalia.GalmeRia {
                     logger.LogMessage("Stopping device monitoring", LogEventLevel.Information);
                 }
             }
-            catch (HttpRequestException _e) {
+            catch (HttpRequestException e) {
                 logger.LogMessage("Failed to connect to driver to monitor for events!", LogEventLevel.Information);
-                logger.LogMessage("Error is " + _e.ToString(), LogEventLevel.Information);
+                logger.LogMessage("Error is " + e.ToString(), LogEventLevel.Information);
             }
-            catch (Exception _e) when (_e is IOException || _e is OperationCanceledException) {
-                logger.LogMessage("Lost the driver's event stream: " + _e.ToString(), LogEventLevel.Information);
+            catch (Exception e) when (e is IOException || e is OperationCanceledException) {
+                logger.LogMessage("Lost the driver's event stream: " + e.ToString(), LogEventLevel.Information);
             }
         }
     }
